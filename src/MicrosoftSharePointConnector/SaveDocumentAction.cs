@@ -460,13 +460,13 @@ namespace MicrosoftSharePointConnector
             foreach (var part in folderParts)
             {
                 level++;
-                var partialPath = parentFolder.Name;
+                var partialPath = docLib.RootFolder.Name;
                 for (var i = 0; i < level; i++)
                 {
                     if (partialPath != "") partialPath += "/";
                     partialPath += folderUrl.Split(new[] {'/'}, StringSplitOptions.RemoveEmptyEntries)[i];
                 }
-                var folder = context.Web.GetFolderByServerRelativeUrl(context.Web.ServerRelativeUrl + partialPath);
+                var folder = context.Web.GetFolderByServerRelativeUrl(context.Web.ServerRelativeUrl.TrimEnd('/') + "/" + partialPath);
 
                 context.Load(folder);
                 try
@@ -496,6 +496,14 @@ namespace MicrosoftSharePointConnector
             context.Load(folder);
             context.ExecuteQuery();
             return folder;
+        }
+
+        private static ContentType GetContentType(ClientContext context, List docLib, string contentTypeName)
+        {
+            var contentTypes = docLib.ContentTypes;
+            context.Load(contentTypes);
+            context.ExecuteQuery();
+            return contentTypes.FirstOrDefault(ct => ct.Name.Equals(contentTypeName, StringComparison.OrdinalIgnoreCase));
         }
         #endregion
     }

@@ -12,7 +12,7 @@ using System.Web.Mvc;
 namespace Infiniti.MvcControllers
 {
 	[Authorize]
-	class SharePointConnectorController : Controller
+	public class SharePointConnectorController : Controller
 	{
 		// CONNECTOR SETTINGS
 		// Business unit used to read the connector settings

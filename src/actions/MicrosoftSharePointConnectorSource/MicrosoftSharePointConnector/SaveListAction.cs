@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Web.Mvc;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 
@@ -11,6 +10,7 @@ using Intelledox.Model;
 using Intelledox.QAWizard;
 using Intelledox.QAWizard.Design;
 using Microsoft.SharePoint.Client;
+using ListItem = Microsoft.SharePoint.Client.ListItem;
 
 namespace MicrosoftSharePointConnector
 {
