@@ -121,6 +121,7 @@ namespace MicrosoftSharePointConnector.Tests
         [Fact]
         public void ControllerDownloadGivesTheFileWithThatId()
         {
+            Assert.True(typeof(SharePointConnectorController).IsPublic, "MVC only finds public controllers");
             var file = Upload("Report.docx");
             var result = (FileStreamResult)new SharePointConnectorController().Download(file.UniqueId);
             var downloaded = new MemoryStream();
