@@ -79,7 +79,7 @@ class Program
         Console.WriteLine("== 3. Data source \"List\"");
         var listType = objectTypes.First(t => t.Name == "List").Id;
         Console.WriteLine("Schema: " + string.Join(", ", dataSource.GetSchema(ConnectionString, "Requests", listType, null, null, null, false).Columns.Cast<DataColumn>()));
-        var filter = new DataFilter();
+        DataFilter filter = null;
         if (metadata.Length > 0)
         {
             var given = metadata[0].Split(new[] { '=' }, 2);
