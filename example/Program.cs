@@ -1,7 +1,6 @@
 // The start: does Infiniti's part for the SharePoint connector, in memory, and runs each of its jobs in turn.
 // Usage: mono Example.exe <document to save> [name=value ...]
 using System;
-using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Data;
 using System.IO;

@@ -1,7 +1,6 @@
 // Stand-in for Infiniti's data source plug-in API (Intelledox.Datasource): the base class and filter types that src/ uses.
 using System;
 using System.Collections.Generic;
-using System.Collections.Specialized;
 using System.Configuration.Provider;
 using System.Data;
 using Intelledox.Controller;
