@@ -54,7 +54,7 @@ namespace MicrosoftSharePointConnector.Tests
         {
             Execute(context =>
             {
-                foreach (var department in new[] { "Sales", "Legal" })
+                foreach (var department in new[] { "Sales", "Legal + Tax" })
                 {
                     var item = context.Web.Lists.GetByTitle("Requests").AddItem(new ListItemCreationInformation());
                     item["Department"] = department;
@@ -66,7 +66,7 @@ namespace MicrosoftSharePointConnector.Tests
             Assert.Equal(visible, DataSource.GetSchema(Connection, "Requests", ListType, null, null, null, false).Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(visible, DataSource.GetAvailableKeyFields(Connection, "Requests", ListType, null, null, null, false).Columns.Cast<DataColumn>().Select(c => c.ColumnName));
 
-            var rows = DataSource.GetData(Connection, "Requests", ListType, new DataFilter { FieldName = "Department", FieldValue = "Legal" }, null, null, false);
+            var rows = DataSource.GetData(Connection, "Requests", ListType, new DataFilter { FieldName = "Department", FieldValue = "Legal + Tax" }, null, null, false);
             Assert.Equal("2", rows.Rows.Cast<DataRow>().Single()["ID"]);
             Assert.Equal("North|East", rows.Rows[0]["Regions"]);
             var all = new DataTable();
@@ -78,10 +78,12 @@ namespace MicrosoftSharePointConnector.Tests
         public void DocumentsDataSourceGivesTheFilesOfTheFolderWithADownloadUrl()
         {
             var file = Upload("Report.docx");
-            var rows = DataSource.GetData(Connection, null, DocumentsType, new DataFilter { FieldName = "FolderPath", FieldValue = "Shared Documents/Reports/2026" }, null, null, false);
-            var row = rows.Rows.Cast<DataRow>().Single();
+            var folder = new DataFilter { FieldName = "FolderPath", FieldValue = "Shared Documents/Reports/2026" };
+            var row = DataSource.GetData(Connection, null, DocumentsType, folder, null, null, false).Rows.Cast<DataRow>().Single();
             Assert.Equal(new object[] { "Report.docx", file.UniqueId, 6L, "Online" }, new[] { row["Name"], row["UniqueId"], row["Length"], row["CheckOutType"] });
             Assert.StartsWith("http://localhost/Produce/SharePointDownloadHandler.ashx?eid=", (string)row["DownloadUrl"]);
+            // Each link is encrypted afresh: the same file's id never gives the same link twice.
+            Assert.NotEqual(row["DownloadUrl"], DataSource.GetData(Connection, null, DocumentsType, folder, null, null, false).Rows[0]["DownloadUrl"]);
         }
 
         [Fact]
@@ -104,6 +106,8 @@ namespace MicrosoftSharePointConnector.Tests
         {
             Assert.Equal(ActionResultType.Success, SaveList.Run(Run(ListName + "Requests", ListMetadata + "Dept=Sales", ListMetadata + "Amount=3")).Result);
             Assert.Equal(ActionResultType.Success, SaveList.Run(Run(ListName + "Requests", ListOperation + "Update", ListItemId + "1", ListMetadata + "Department=Legal")).Result);
+            // An update without an item id saves nothing, and says so.
+            Assert.Equal(ActionResultType.Failure, SaveList.Run(Run(ListName + "Requests", ListOperation + "update", ListMetadata + "Department=Sales")).Result);
             var item = Items("Requests").Single();
             Assert.Equal(new object[] { 1, "Legal", "3" }, new[] { item["ID"], item["Department"], item["Amount"] });
         }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using System.Net;
 using Intelledox.Action;
+using Intelledox.Controller;
 using Intelledox.Datasource;
 using Intelledox.QAWizard;
 using Microsoft.SharePoint.Client;
@@ -172,8 +173,12 @@ namespace MicrosoftSharePointConnector.Tests
         public void DownloadHandlerRefusesABadIdAndReportsAMissingFile()
         {
             Assert.Equal("You don't have permission to access this resource.", System.Text.Encoding.UTF8.GetString(Download("eid=bad").Body.ToArray()));
-            var missing = ConnectorHelper.EncryptData(Guid.NewGuid().ToString(), UserGuid.ToString());
-            Assert.Equal("Requested file could not be found.", System.Text.Encoding.UTF8.GetString(Download("eid=" + WebUtility.UrlEncode(missing)).Body.ToArray()));
+            // A good link, but the business unit's site no longer holds the file.
+            Upload("Report.docx");
+            var link = (string)DataSource.GetData(Connection, null, DocumentsType, new DataFilter { FieldName = "FolderPath", FieldValue = NestedFolder }, null, null, false).Rows[0]["DownloadUrl"];
+            Web.Add(SiteUrl + "/archive", "Archive");
+            ConnectorSettingsElementTypeController.SetElementValue(BusinessUnit, new Guid("205DAD5C-35AF-497C-BD98-02F8789AFEDE"), SiteUrl + "/archive");
+            Assert.Equal("Requested file could not be found.", System.Text.Encoding.UTF8.GetString(Download(new Uri(link).Query.TrimStart('?')).Body.ToArray()));
         }
     }
 }

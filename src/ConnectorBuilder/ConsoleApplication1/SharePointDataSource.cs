@@ -222,7 +222,7 @@ namespace MicrosoftSharePointConnector
 
                             // Embed the e-form user id in the encrypted data, as an application secret now.
                             string DownloadId = ConnectorHelper.EncryptData(file.UniqueId.ToString(),
-                                UserId.ToString() + new Guid("00000000-0000-0000-0000-000000000000"));
+                                UserId.ToString() + new Guid("9e74afc5-63bc-49d9-80b0-fa993b7f0d93"));
                             DownloadId = System.Net.WebUtility.UrlEncode(DownloadId);
 
                             dr["DownloadUrl"] = DownloadUrl + DownloadId;
@@ -630,12 +630,8 @@ namespace MicrosoftSharePointConnector
                 originalVal = DateTime.Parse(originalVal).ToString("yyyy-MM-ddTHH:mm:ssZ");
             }
 
-            return originalVal.Replace("\"", "\\\"")
-            .Replace("\\", "\\\\")
-            .Replace("+", "\\u002b")
-            .Replace(">", "\\u003e")
-            .Replace("<", "\\u003c")
-            .Replace("'", "\\u0027");
+            // The Value element's InnerText escapes it for XML.
+            return originalVal;
         }
         #endregion
     }

@@ -359,21 +359,18 @@ namespace MicrosoftSharePointConnector
             objrij.KeySize = 0x80;
             //set the block size, in bits, of the cryptographic operation.  
             objrij.BlockSize = 0x80;
-            //set the secret key for the RijndaelManaged algorithm.    
+            //set the secret key for the RijndaelManaged algorithm, derived from the passphrase and a random salt.    
             byte[] passBytes = System.Text.Encoding.UTF8.GetBytes(Encryptionkey);
-            byte[] EncryptionkeyBytes = new byte[0x10];
-            int len = passBytes.Length;
-            if (len > EncryptionkeyBytes.Length)
-            {
-                len = EncryptionkeyBytes.Length;
-            }
-            System.Array.Copy(passBytes, EncryptionkeyBytes, len);
+            byte[] salt = new byte[0x10];
+            new System.Security.Cryptography.RNGCryptoServiceProvider().GetBytes(salt);
+            byte[] EncryptionkeyBytes = new System.Security.Cryptography.Rfc2898DeriveBytes(passBytes, salt, 1000, System.Security.Cryptography.HashAlgorithmName.SHA256).GetBytes(0x10);
             objrij.Key = EncryptionkeyBytes;
-            objrij.IV = EncryptionkeyBytes;
+            //a random IV for each message: the salt and the IV go before the encrypted text.
+            objrij.GenerateIV();
             //Creates a symmetric Rijndael encryptor object.    
             byte[] TextBytes = System.Text.Encoding.UTF8.GetBytes(textData);
             System.Security.Cryptography.ICryptoTransform encryptor = objrij.CreateEncryptor();
-            return Convert.ToBase64String(encryptor.TransformFinalBlock(TextBytes, 0, TextBytes.Length));
+            return Convert.ToBase64String(salt.Concat(objrij.IV).Concat(encryptor.TransformFinalBlock(TextBytes, 0, TextBytes.Length)).ToArray());
         }
 
         public static string DecryptData(string EncryptedText, string Encryptionkey)
@@ -385,16 +382,10 @@ namespace MicrosoftSharePointConnector
             objrij.BlockSize = 0x80;
             byte[] encryptedTextByte = Convert.FromBase64String(EncryptedText);
             byte[] passBytes = System.Text.Encoding.UTF8.GetBytes(Encryptionkey);
-            byte[] EncryptionkeyBytes = new byte[0x10];
-            int len = passBytes.Length;
-            if (len > EncryptionkeyBytes.Length)
-            {
-                len = EncryptionkeyBytes.Length;
-            }
-            System.Array.Copy(passBytes, EncryptionkeyBytes, len);
+            byte[] EncryptionkeyBytes = new System.Security.Cryptography.Rfc2898DeriveBytes(passBytes, encryptedTextByte.Take(0x10).ToArray(), 1000, System.Security.Cryptography.HashAlgorithmName.SHA256).GetBytes(0x10);
             objrij.Key = EncryptionkeyBytes;
-            objrij.IV = EncryptionkeyBytes;
-            byte[] TextBytes = objrij.CreateDecryptor().TransformFinalBlock(encryptedTextByte, 0, encryptedTextByte.Length);
+            objrij.IV = encryptedTextByte.Skip(0x10).Take(0x10).ToArray();
+            byte[] TextBytes = objrij.CreateDecryptor().TransformFinalBlock(encryptedTextByte, 0x20, encryptedTextByte.Length - 0x20);
             return System.Text.Encoding.UTF8.GetString(TextBytes);
         }
     }

@@ -308,6 +308,10 @@ namespace MicrosoftSharePointConnector
                 listItem.Update();
                 context.ExecuteQuery();
             }
+            else
+            {
+                throw new ApplicationException("Nothing was saved: the Save Operation must be insert, or update with a List Item Id.");
+            }
         }
     }
 }
