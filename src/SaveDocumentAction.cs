@@ -107,7 +107,7 @@ namespace MicrosoftSharePointConnector
         
         public override ActionResult Run(ActionProperties properties)
         {
-            var result = new ActionResult { Result = ActionResultType.Failed };
+            var result = new ActionResult { Result = ActionResultType.Failure };
 
             var settings = GetConnectorSettings(properties);
             if (settings.DebugMode)
@@ -134,11 +134,11 @@ namespace MicrosoftSharePointConnector
                         }
                     }
                 }
-                result.Result = ActionResultType.Passed;
+                result.Result = ActionResultType.Success;
             }
             catch (Exception ex)
             {
-                result.Result = ActionResultType.Failed;
+                result.Result = ActionResultType.Failure;
                 properties.AddMessage(ex.Message, ex.GetType().FullName);
             }
             if (settings.DebugMode)

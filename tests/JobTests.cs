@@ -91,13 +91,13 @@ namespace MicrosoftSharePointConnector.Tests
         {
             var run = Run(DocFolder + "Reports/2026", DocCreateFolder + "false", DocContentType + "report", DocCheckIn + "true", DocCheckInType + "major", DocMetadata + "Dept=Legal");
             run.Documents.Add(new Document { DisplayName = "Form", Extension = ".pdf", Content = Content });
-            Assert.Equal(ActionResultType.Passed, SaveDocument.Run(run).Result);
+            Assert.Equal(ActionResultType.Success, SaveDocument.Run(run).Result);
             var item = Items("Shared Documents").Single();
             Assert.Equal(NestedFolder + "/Form.pdf", item["FileRef"]);
             Assert.Equal(new object[] { ReportContentTypeId, "Legal", CheckOutType.None, 1 }, new[] { item["ContentTypeId"], item["Department"], item.File.CheckOutType, item.File.MajorVersion });
 
             // Saved again: the file is found and checked out before it is overwritten.
-            Assert.Equal(ActionResultType.Passed, SaveDocument.Run(run).Result);
+            Assert.Equal(ActionResultType.Success, SaveDocument.Run(run).Result);
             Assert.Equal(2, Items("Shared Documents").Single().File.MajorVersion);
         }
 

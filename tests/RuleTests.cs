@@ -147,7 +147,7 @@ namespace MicrosoftSharePointConnector.Tests
         public void ActionsReportAMissingSiteListItemOrFolder()
         {
             var run = Run(DocSiteUrl + "https://contoso.sharepoint.com/sites/none");
-            Assert.Equal(ActionResultType.Failed, SaveDocument.Run(run).Result);
+            Assert.Equal(ActionResultType.Failure, SaveDocument.Run(run).Result);
             Assert.Contains("(404)", run.Wizard.Messages.Single().Text);
 
             run = Run(ListName + "Missing", ListMetadata + "Dept=x");
@@ -162,10 +162,10 @@ namespace MicrosoftSharePointConnector.Tests
 
             run = Run(DocFolder + "Drafts/2027");
             run.Documents.Add(new Document { DisplayName = "Form", Extension = ".pdf", Content = Content });
-            Assert.Equal(ActionResultType.Failed, SaveDocument.Run(run).Result);
+            Assert.Equal(ActionResultType.Failure, SaveDocument.Run(run).Result);
             Assert.Equal("Folder not found 'Drafts/2027'.", run.Wizard.Messages.Last().Text);
             run.ActionInputs.AddRange(Run(DocCreateFolder + "true").ActionInputs);
-            Assert.Equal(ActionResultType.Passed, SaveDocument.Run(run).Result);
+            Assert.Equal(ActionResultType.Success, SaveDocument.Run(run).Result);
             Assert.Equal("/sites/forms/Shared Documents/Drafts/2027/Form.pdf", Items("Shared Documents").Single()["FileRef"]);
         }
 

@@ -65,13 +65,10 @@ namespace Intelledox.Action
         }
     }
 
-    /// <summary>One result under the two names that actions use for it.</summary>
     public enum ActionResultType
     {
         Success,
-        Passed = Success,
-        Failure,
-        Failed = Failure
+        Failure
     }
 
     public class ActionResult
