@@ -96,7 +96,7 @@ namespace MicrosoftSharePointConnector
                 if (settings.Version.Equals("online", StringComparison.OrdinalIgnoreCase))
                 {
                     var securePassword = new SecureString();
-                    foreach (char c in settings.Password.ToCharArray()) securePassword.AppendChar(c);
+                    foreach (char c in settings.Password) securePassword.AppendChar(c);
                     context.AuthenticationMode = ClientAuthenticationMode.Default;
                     context.Credentials = new SharePointOnlineCredentials(settings.Username, securePassword);
                 }
@@ -165,9 +165,7 @@ namespace MicrosoftSharePointConnector
                             if (!string.IsNullOrEmpty(termGuid)) log = log + " Term ID='" + termGuid + "'";
 
                             // Set metadata value
-                            TaxonomyFieldValue value = null;
-
-                            value = new TaxonomyFieldValue();
+                            var value = new TaxonomyFieldValue();
                             value.Label = field.Value;
                             value.TermGuid = termGuid;
                             value.WssId = -1;
@@ -189,14 +187,12 @@ namespace MicrosoftSharePointConnector
                                                                                     
                             // Set metadata for Enterprise 'Managed Metadata Field'
                             var taxonomyFieldMulti = context.CastTo<TaxonomyField>(listField);
-                            TaxonomyFieldValueCollection value2 = null;
                                                         
                             var itemvalue = string.Empty;
                             var index = 0;                            
-                            foreach (var s in fieldValues)
+                            foreach (var termValue in fieldValues)
                             {
                                 index = index + 1;
-                                var termValue = s;
 
                                 // We need to find the guid of the term
                                 var termGuid2 = GetTermIdForTerm(termValue, taxonomyFieldMulti.TermSetId, context, settings, wizard);
@@ -206,7 +202,7 @@ namespace MicrosoftSharePointConnector
                             }
                             
                             // Set metadata value
-                            value2 = new TaxonomyFieldValueCollection(context, itemvalue, taxonomyFieldMulti);
+                            var value2 = new TaxonomyFieldValueCollection(context, itemvalue, taxonomyFieldMulti);
                             taxonomyFieldMulti.SetFieldValueByValueCollection(item, value2);
                             log = log + " metadata value set";
                             item.Update();

@@ -269,7 +269,7 @@ namespace MicrosoftSharePointConnector
                     metaField = metaField.Split(new []{":"}, 2, StringSplitOptions.None)[0].Trim();
                 if (!result.Metadata.ContainsKey(metaField))
                 {
-                    result.Metadata.Add(metaField, (metadata.Value).ToString().Trim());
+                    result.Metadata.Add(metaField, metadata.Value.ToString().Trim());
                 }
             }
 

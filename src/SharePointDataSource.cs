@@ -154,14 +154,14 @@ namespace MicrosoftSharePointConnector
                             {
                                 if (dt.Columns.Contains(field.Key) && field.Value != null)
                                 {
-                                    if (field.Value is Array)
+                                    if (field.Value is Array values)
                                     {
                                         string s = "";
-                                        for (int i = 0; i < ((Array)field.Value).Length; i++)
+                                        for (int i = 0; i < values.Length; i++)
                                         {
                                             if (i > 0)
                                                 s += "|";
-                                            s += ((Array)field.Value).GetValue(i).ToString();
+                                            s += values.GetValue(i).ToString();
                                         }
                                         dr[field.Key] = s;
                                     }
@@ -222,7 +222,7 @@ namespace MicrosoftSharePointConnector
 
                             // Embed the e-form user id in the encrypted data, as an application secret now.
                             string DownloadId = ConnectorHelper.EncryptData(file.UniqueId.ToString(),
-                                UserId.ToString() + new Guid("9e74afc5-63bc-49d9-80b0-fa993b7f0d93"));
+                                UserId + new Guid("9e74afc5-63bc-49d9-80b0-fa993b7f0d93"));
                             DownloadId = System.Net.WebUtility.UrlEncode(DownloadId);
 
                             dr["DownloadUrl"] = DownloadUrl + DownloadId;

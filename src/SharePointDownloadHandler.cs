@@ -48,8 +48,7 @@ namespace MicrosoftSharePointConnector
                 context.Response.Cache.SetCacheability(HttpCacheability.NoCache);
                 context.Response.Cache.SetAllowResponseInBrowserHistory(false);
 
-                var decryptedVariable = ConnectorHelper.DecryptData(context.Request.QueryString["eid"], userGuid.ToString() + new Guid("9e74afc5-63bc-49d9-80b0-fa993b7f0d93").ToString());
-                fileSysId = new Guid(decryptedVariable);
+                fileSysId = new Guid(ConnectorHelper.DecryptData(context.Request.QueryString["eid"], userGuid + new Guid("9e74afc5-63bc-49d9-80b0-fa993b7f0d93")));
             }
             catch (Exception ex)
             {
