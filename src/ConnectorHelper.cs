@@ -195,15 +195,15 @@ namespace MicrosoftSharePointConnector
                                 index = index + 1;
 
                                 // We need to find the guid of the term
-                                var termGuid2 = GetTermIdForTerm(termValue, taxonomyFieldMulti.TermSetId, context, settings, wizard);
+                                var termGuidMulti = GetTermIdForTerm(termValue, taxonomyFieldMulti.TermSetId, context, settings, wizard);
 
                                 if (!string.IsNullOrWhiteSpace(itemvalue)) itemvalue = itemvalue + ";#";
-                                itemvalue = itemvalue + "-" + index + ";#" + termValue + "|" + termGuid2;
+                                itemvalue = itemvalue + "-" + index + ";#" + termValue + "|" + termGuidMulti;
                             }
                             
                             // Set metadata value
-                            var value2 = new TaxonomyFieldValueCollection(context, itemvalue, taxonomyFieldMulti);
-                            taxonomyFieldMulti.SetFieldValueByValueCollection(item, value2);
+                            var valueMulti = new TaxonomyFieldValueCollection(context, itemvalue, taxonomyFieldMulti);
+                            taxonomyFieldMulti.SetFieldValueByValueCollection(item, valueMulti);
                             log = log + " metadata value set";
                             item.Update();
                             context.Load(item);
@@ -277,8 +277,8 @@ namespace MicrosoftSharePointConnector
             var result = false;
             if (!string.IsNullOrWhiteSpace(value))
             {
-                var trueValue = value.ToLower();
-                if ((trueValue == "yes") || (trueValue == "y") || (trueValue == "t") || (trueValue == "true"))
+                var lowerValue = value.ToLower();
+                if ((lowerValue == "yes") || (lowerValue == "y") || (lowerValue == "t") || (lowerValue == "true"))
                 {
                     result = true;
                 }

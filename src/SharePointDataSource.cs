@@ -244,10 +244,10 @@ namespace MicrosoftSharePointConnector
 
         private string ExtractDataFilterValue(DataFilter criteria, string filterName)
         {
-            var FolderPathFilter = criteria.FindByFieldName(filterName);
-            if (FolderPathFilter != null)
+            var filter = criteria.FindByFieldName(filterName);
+            if (filter != null)
             {
-                return FolderPathFilter.FieldValue;
+                return filter.FieldValue;
             }
             return string.Empty;
         }
