@@ -483,6 +483,10 @@ namespace MicrosoftSharePointConnector
                     {
                         throw new ApplicationException(string.Format("Folder not found '{0}'.", folderUrl));
                     }
+                    else
+                    {
+                        throw;
+                    }
                 }
                 parentFolder = folder;
             }

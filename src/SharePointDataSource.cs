@@ -244,7 +244,7 @@ namespace MicrosoftSharePointConnector
 
         private string ExtractDataFilterValue(DataFilter criteria, string filterName)
         {
-            var filter = criteria.FindByFieldName(filterName);
+            var filter = criteria?.FindByFieldName(filterName);
             if (filter != null)
             {
                 return filter.FieldValue;
@@ -331,8 +331,9 @@ namespace MicrosoftSharePointConnector
                     dt.Columns.Add("DownloadUrl", typeof(string));
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogEvent("Error in SharePoint Data Source reading the schema of '" + query + "' " + ex.Message, 3);
             }
             return dt;
         }

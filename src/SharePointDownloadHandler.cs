@@ -91,7 +91,7 @@ namespace MicrosoftSharePointConnector
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is System.Threading.ThreadAbortException))
             {
                 SharePointDataSource.WriteEventLog("Error in SharePoint Download Handler: " + ex.Message, 2);
                 context.Response.Clear();
